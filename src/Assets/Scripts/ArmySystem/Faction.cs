@@ -1,0 +1,9 @@
+namespace ArmySystem
+{
+    public enum Faction
+    {
+        PlayerKingdom = 0,
+        EnemyKingdom = 1,
+        NeutralKingdom = 2
+    }
+}

@@ -1,0 +1,8 @@
+namespace ArmySystem
+{
+    public enum MovementState
+    {
+        Stationary = 0,
+        Marching = 1
+    }
+}
