@@ -25,7 +25,7 @@ namespace ArmySystem
         public DateTime supplyChangeDate;
         public bool isSupplyChangeInProgress = false;
         public int daysUntilSupplyChange = 0;
-        public MovementState movementState = MovementState.Idle;
+        public MovementState movementState = MovementState.Stationary;
         public int recentWins = 0;
         public int recentLosses = 0;
         [System.NonSerialized]
@@ -335,7 +335,7 @@ namespace ArmySystem
         public void OnResume() { }
 
         // Battle tracking
-        public void RecordBattleResult(bool victory, int friendlyCasualties, int enemyCasualties)
+        public void RecordBattleResult(bool victory, int friendlyCasualties = 0, int enemyCasualties = 0)
         {
             BattleResult result = new BattleResult
             {

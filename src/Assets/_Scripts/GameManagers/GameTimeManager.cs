@@ -85,7 +85,7 @@ public class GameTimeManager : MonoBehaviour
     currentGameTime = currentGameTime.AddMinutes(15);
     
     // Notify time-dependent systems
-    foreach (var system in timeDependentSystems)
+    foreach (var system in timeDependentSystems.ToArray())
     {
         system.OnTimeUpdate(currentGameTime);
     }

@@ -4,7 +4,6 @@ using UnityEngine.Tilemaps;
 using System;
 using ArmySystem;
 using System.Linq;
-using EventSystem;
 using UnityEngine.UI;
 using TMPro;
 
