@@ -236,7 +236,7 @@ namespace UnityEngine
             }
         }
 
-        private static void Send(MonoBehaviour behaviour, string name)
+        internal static void Send(MonoBehaviour behaviour, string name)
         {
             MethodInfo method = FindMethod(behaviour.GetType(), name);
             if (method == null)
@@ -308,7 +308,7 @@ namespace UnityEngine
                 bool engineType = type.Assembly == typeof(Engine).Assembly;
                 foreach (FieldInfo field in type.GetFields(AllInstance))
                 {
-                    if (field.IsNotSerialized || field.IsInitOnly || typeof(UnityEvent).IsAssignableFrom(field.FieldType))
+                    if (field.Attributes.HasFlag(FieldAttributes.NotSerialized) || field.IsInitOnly || typeof(UnityEvent).IsAssignableFrom(field.FieldType))
                         continue;
                     if (!engineType && !field.IsPublic && field.GetCustomAttribute<SerializeField>() == null)
                         continue;

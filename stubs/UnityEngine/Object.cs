@@ -234,6 +234,13 @@ namespace UnityEngine
             return default;
         }
 
+        // Calls the method of that name on every behaviour of this object, as Unity's SendMessage.
+        public void SendMessage(string methodName)
+        {
+            foreach (MonoBehaviour behaviour in components.OfType<MonoBehaviour>().ToList())
+                Engine.Send(behaviour, methodName);
+        }
+
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             GameObject primitive = new GameObject(type.ToString());

@@ -373,6 +373,7 @@ public class BattleUI : MonoBehaviour
     {
         GameObject buttonObj = Instantiate(tacticButtonPrefab, playerNextTacticsContent);
         tacticButtons.Add(buttonObj);
+        buttonObj.GetComponent<TacticTooltip>()?.SetTooltipText(GetTacticHighLevelDescription(tactic));
         
         // Set button text
         var buttonText = buttonObj.GetComponentInChildren<TextMeshProUGUI>();
