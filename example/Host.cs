@@ -29,6 +29,7 @@ namespace BudgetWarfare.Example
             Scenes.Register();
             SceneManager.LoadScene(0);
             Engine.Step(FrameStep);
+            Engine.Step(FrameStep);
         }
 
         public void Execute(string line)

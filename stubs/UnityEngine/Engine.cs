@@ -27,7 +27,6 @@ namespace UnityEngine
         private static readonly List<GameObject> pendingDestroy = new List<GameObject>();
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         private static bool loading;
-        private static bool inFrame;
         private static int? pendingScene;
         internal static double now;
         internal static int frameCount;
@@ -36,7 +35,6 @@ namespace UnityEngine
         // coroutines, then the Destroys and the scene load asked for during the frame.
         public static void Step(float deltaTime)
         {
-            inFrame = true;
             frameCount++;
             now += deltaTime;
             Time.deltaTime = deltaTime;
@@ -51,7 +49,6 @@ namespace UnityEngine
                 Send(behaviour, "Update");
             RunInvokes();
             RunCoroutines();
-            inFrame = false;
             while (pendingDestroy.Count > 0)
             {
                 GameObject obj = pendingDestroy[0];
@@ -116,12 +113,10 @@ namespace UnityEngine
             objects.Add(obj);
         }
 
+        // As in Unity, the scene loads at the end of the frame.
         internal static void LoadScene(int buildIndex)
         {
-            if (inFrame)
-                pendingScene = buildIndex;
-            else
-                LoadNow(buildIndex);
+            pendingScene = buildIndex;
         }
 
         private static void LoadNow(int buildIndex)
