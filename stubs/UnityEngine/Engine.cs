@@ -96,7 +96,6 @@ namespace UnityEngine
             loading = false;
             now = 0;
             frameCount = 0;
-            Input.EndFrame();
             Input.BeginFrame();
             Input.EndFrame();
             Application.quitRequested = false;

@@ -86,11 +86,6 @@ namespace UnityEngine
         {
             return !a.Equals(b);
         }
-
-        public override string ToString()
-        {
-            return $"({x}, {y}, {z})";
-        }
     }
 
     public struct Vector2Int

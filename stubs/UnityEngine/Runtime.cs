@@ -46,7 +46,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None,
         Tab,
         Escape,
         Space,
