@@ -120,10 +120,7 @@ namespace UnityEngine.Tilemaps
                 return;
             }
             tiles[position] = tile;
-            if (tiles.Count == 1)
-                bounds = new BoundsInt { min = position, max = new Vector3Int(position.x + 1, position.y + 1, position.z + 1) };
-            else
-                bounds = Grow(bounds, position);
+            bounds = tiles.Count == 1 ? Grow(new BoundsInt { min = position, max = position }, position) : Grow(bounds, position);
         }
 
         public TileBase GetTile(Vector3Int position)
@@ -138,13 +135,8 @@ namespace UnityEngine.Tilemaps
 
         public void CompressBounds()
         {
-            bounds = new BoundsInt();
-            bool first = true;
-            foreach (Vector3Int position in tiles.Keys)
-            {
-                bounds = first ? new BoundsInt { min = position, max = new Vector3Int(position.x + 1, position.y + 1, position.z + 1) } : Grow(bounds, position);
-                first = false;
-            }
+            Vector3Int first = tiles.Keys.FirstOrDefault();
+            bounds = tiles.Keys.Aggregate(new BoundsInt { min = first, max = first }, Grow);
         }
 
         private static BoundsInt Grow(BoundsInt b, Vector3Int p)
