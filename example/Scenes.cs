@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
@@ -98,13 +99,7 @@ namespace BudgetWarfare.Example
                     if (glyph == '@')
                         start = cell;
                     Tilemap target = glyph == '~' ? waterMap : glyph == '^' ? hillMap : glyph == 'M' ? mountainMap : glyph == 'X' ? impassableMap : baseMap;
-                    TileBase tile = glyph == '@' ? grass : null;
-                    foreach (KeyValuePair<TileBase, char> pair in Glyphs)
-                    {
-                        if (pair.Value == glyph)
-                            tile = pair.Key;
-                    }
-                    target.SetTile(cell, tile);
+                    target.SetTile(cell, glyph == '@' ? grass : Glyphs.First(pair => pair.Value == glyph).Key);
                     fogMap.SetTile(cell, fog);
                 }
             }

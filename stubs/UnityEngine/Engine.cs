@@ -191,7 +191,7 @@ namespace UnityEngine
             invokes.RemoveAll(i => i.owner.destroyed);
             foreach (Scheduled invoke in invokes.ToList())
             {
-                if (invoke.owner.destroyed || invoke.due > now + 1e-6)
+                if (invoke.due > now + 1e-6)
                     continue;
                 if (invoke.repeat > 0f)
                     invoke.due += invoke.repeat;
