@@ -82,7 +82,9 @@ namespace BudgetWarfare.Example
                     output.WriteLine($"Unknown command: {words[0]} (click C R, rclick C R, key NAME, press LABEL, hover LABEL, leave LABEL, wait S, show)");
                     return;
             }
-            Engine.Step(FrameStep);
+            // A scene loaded by this frame is first drawn after its Start calls and first Update.
+            if (Engine.Step(FrameStep))
+                Engine.Step(FrameStep);
         }
 
         private bool Click(int mouseButton, string argument)

@@ -32,8 +32,9 @@ namespace UnityEngine
         internal static int frameCount;
 
         // Runs one frame: Start for behaviours that have not started, Update, due Invokes and
-        // coroutines, then the Destroys and the scene load asked for during the frame.
-        public static void Step(float deltaTime)
+        // coroutines, then the Destroys and the scene load asked for during the frame, which it
+        // reports.
+        public static bool Step(float deltaTime)
         {
             frameCount++;
             now += deltaTime;
@@ -55,13 +56,15 @@ namespace UnityEngine
                 pendingDestroy.RemoveAt(0);
                 DestroyNow(obj);
             }
-            if (pendingScene.HasValue)
+            bool loaded = pendingScene.HasValue;
+            if (loaded)
             {
                 int index = pendingScene.Value;
                 pendingScene = null;
                 LoadNow(index);
             }
             Input.EndFrame();
+            return loaded;
         }
 
         // Takes a host-made object out of the scene: a prefab asset that is only cloned.

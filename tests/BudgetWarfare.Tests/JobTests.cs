@@ -21,9 +21,12 @@ namespace BudgetWarfare.Tests
             Assert.Contains("Buttons: [Start Game] [Back]", objectives);
             Assert.Contains("Buttons: [Play] [Quit]", game.Do("press Back", "show"));
 
-            game.Do("press Play", "press Start Game");
+            string started = game.Do("press Play", "press Start Game", "show");
 
             Assert.Equal(1, SceneManager.GetActiveScene().buildIndex);
+            Assert.Contains("Time: 06:00", started);
+            Assert.DoesNotContain("Victory!", started);
+            Assert.DoesNotContain("Defeat!", started);
             Assert.NotNull(Game.Grid);
             new Game().Do("press Quit");
             Assert.True(Application.quitRequested);
