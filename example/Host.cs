@@ -28,8 +28,7 @@ namespace BudgetWarfare.Example
             Engine.Reset();
             Scenes.Register();
             SceneManager.LoadScene(0);
-            Engine.Step(FrameStep);
-            Engine.Step(FrameStep);
+            Frame();
         }
 
         public void Execute(string line)
@@ -82,7 +81,12 @@ namespace BudgetWarfare.Example
                     output.WriteLine($"Unknown command: {words[0]} (click C R, rclick C R, key NAME, press LABEL, hover LABEL, leave LABEL, wait S, show)");
                     return;
             }
-            // A scene loaded by this frame is first drawn after its Start calls and first Update.
+            Frame();
+        }
+
+        // One frame; a scene it loads is first drawn after its Start calls and first Update.
+        private static void Frame()
+        {
             if (Engine.Step(FrameStep))
                 Engine.Step(FrameStep);
         }
