@@ -191,6 +191,7 @@ namespace BudgetWarfare.Tests
             Army army = Game.Player;
             Troop troop = army.units[1].troops[0];
             troop.fatigue = 50f;
+            troop.hunger = 61f;
             game.Do("wait 1");
             Assert.Equal(45f, troop.fatigue);
             Assert.Equal((5f, 0f, 10f), (troop.moraleFoodModifier, troop.moraleCampModifier, troop.moraleHealthModifier));
@@ -201,11 +202,13 @@ namespace BudgetWarfare.Tests
             game.Do("wait 18");
             Assert.Equal(2, GameTimeManager.Instance.CurrentDay);
             Assert.Equal(10000f - dailyNeed, army.totalFood);
+            Assert.Equal((41f, true), (troop.hunger, troop.isStarving));
 
             game.Do("key Tab", "press Reduced Rations", "key Tab");
             Assert.Equal(SupplyLevel.reducedRations, army.pendingSupplyLevel);
             game.Do("wait 59");
             Assert.Equal(4, GameTimeManager.Instance.CurrentDay);
+            Assert.False(troop.isStarving);
             Assert.Equal(SupplyLevel.normalRations, army.currentSupplyLevel);
             game.Do("wait 24");
             Assert.Equal(SupplyLevel.reducedRations, army.currentSupplyLevel);

@@ -446,7 +446,7 @@ namespace ArmySystem
 
             // Trait modifiers
             if (personalTrait == "Brave") desertionChance *= 0.5f;
-            if (personalTrait == "Nervous") desertionChance *= 1.5f;
+            if (personalTrait == "Craven") desertionChance *= 1.5f;
             
             if (rank >= 3) desertionChance *= 0.7f;
 
@@ -468,6 +468,10 @@ namespace ArmySystem
             if (hunger > 40f)
             {
                 isStarving = true;
+            }
+            else
+            {
+                isStarving = false;
             }
         }
 
