@@ -62,6 +62,29 @@ namespace BudgetWarfare.Tests
             Assert.Equal(2, retreat.currentPhase);
             Assert.Contains("\nBoth armies retreat from the battlefield!", retreat.battleLog.Select(l => l.Substring(8)));
             Assert.Equal((1, 1), (left.recentLosses, right.recentLosses));
+
+            // A troop killed by a blow strikes no counter-blow.
+            Army lone = Raise("Lone", TroopType.Knights, 1);
+            Army doomed = Raise("Doomed", TroopType.PeasantLevy, 1);
+            doomed.units[0].troops[0].health = 1f;
+            Battle lastStand = new Battle(lone, doomed, null);
+            lastStand.initiator.currentTactic = BattleTactic.AllOutAttack;
+            lastStand.ProcessBattlePhase();
+            Assert.Equal((TroopStatus.Dead, 100f), (doomed.units[0].troops[0].status, lone.units[0].troops[0].health));
+
+            // Skirmishing infantry deals more damage to an army whose cavalry charges.
+            Army spear = Raise("Spear", TroopType.Spearmen, 1);
+            Army horse = Raise("Horse", TroopType.Knights, 1);
+            float[] lost = new[] { BattleTactic.CavalryCharge, BattleTactic.HammerAndAnvil }.Select(charge =>
+            {
+                spear.units[0].troops[0].health = horse.units[0].troops[0].health = 1000f;
+                Battle skirmish = new Battle(spear, horse, null);
+                skirmish.initiator.currentTactic = BattleTactic.FeintedRetreat;
+                skirmish.defender.currentTactic = charge;
+                skirmish.ProcessBattlePhase();
+                return 1000f - horse.units[0].troops[0].health;
+            }).ToArray();
+            Assert.True(lost[0] > lost[1]);
         }
 
         [Fact]

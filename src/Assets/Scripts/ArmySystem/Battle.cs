@@ -214,7 +214,7 @@ public class Battle
                         // If the defender's cavalry is committed to the attack, bonus damage
                         if (defenderTactic.cavalry.attackIntensity > 0.8f)
                         {
-                            attackerTroop.currentDamageModifier *= 1.5f;
+                            attackMod *= 1.5f;
                         }
                     }
 
@@ -272,8 +272,9 @@ public class Battle
         // If cavalry is charging, check for skirmishers and retreating troops first
         if (attackerCategory == TroopCategory.Cavalry)
         {
-            var skirmishers = allEnemies
-                .Where(t => t.originalTroop.troopType.GetCategory() == TroopCategory.Skirmisher || 
+            var skirmishers = defender.battleUnits
+                .SelectMany(u => u.battleTroops)
+                .Where(t => (t.combatState == CombatState.InCombat && t.originalTroop.troopType.GetCategory() == TroopCategory.Skirmisher) || 
                             t.combatState == CombatState.Retreating)
                 .ToList();
             
@@ -320,6 +321,7 @@ public class Battle
     float additionalMultiplier = 1f)
     {
         if (attacker.combatState != CombatState.InCombat || 
+            attacker.originalTroop.status != TroopStatus.Active ||
             defender.combatState == CombatState.Fled)
             return false;
         
@@ -507,7 +509,7 @@ public class Battle
         
         // Battle ends when one army is routed or retreat is complete
         return initiatorRouted || defenderRouted || 
-               (initiator.isRetreating && defender.armyRetreatTurns <= 0);
+               (initiator.isRetreating && initiator.armyRetreatTurns <= 0);
     }
     
     private void EndBattle()
