@@ -322,7 +322,15 @@ namespace BudgetWarfare.Tests
         {
             Game game = Game.Started();
             game.Do("key Tab");
-            Army enemy = game.MeetEnemy();
+            // An enemy army meets the player and marches on before the next step: the player fights
+            // the one that came after it.
+            Army enemy = Game.Enemies[0].enemyArmy, passing = Game.Enemies[1].enemyArmy;
+            HexCell here = enemy.currentLocation = Game.Player.currentLocation;
+            BattleManager.Instance.RegisterArmyLocation(passing, here);
+            BattleManager.Instance.RegisterArmyLocation(enemy, here);
+            BattleManager.Instance.RegisterArmyLocation(Game.Player, here);
+            BattleManager.Instance.RegisterArmyLocation(passing, passing.currentLocation);
+            game.Do("wait 0.5");
 
             Assert.True(Game.Shown("BattlePanel"));
             Assert.False(Game.Shown("ArmyPanel"));

@@ -89,10 +89,14 @@ public class BattleManager : MonoBehaviour, ITimeDependent
             if (kvp.Value.Contains(army))
             {
                 kvp.Value.Remove(army);
+                // Whoever waited to fight here is paired again with those still here
+                armiesWaitingForBattle.Remove(army);
+                armiesWaitingForBattle.RemoveAll(kvp.Value.Contains);
                 if (kvp.Value.Count == 0)
                 {
                     armiesByLocation.Remove(kvp.Key);
                 }
+                CheckForBattles(kvp.Key);
             }
         }
         foreach (var kvp in arrivalOrderByLocation.ToList())
