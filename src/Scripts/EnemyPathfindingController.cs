@@ -330,7 +330,7 @@ public class EnemyPathfindingController : MonoBehaviour, ITimeDependent
         if (controlledArmy != null)
         {
             float speedModifier = controlledArmy.GetAverageMovementSpeed();
-            baseTime *= speedModifier;
+            baseTime /= speedModifier;
         }
         
         return baseTime;

@@ -160,8 +160,10 @@ namespace BudgetWarfare.Tests
             Assert.Equal(new Vector3Int(2, 2, 0), Game.CellOf(player));
             Assert.Equal(MovementState.Stationary, army.movementState);
 
+            float speed = army.GetAverageMovementSpeed();
             game.Do("rclick 3 2", "wait 0.5");
             Assert.Equal(MovementState.Marching, army.movementState);
+            Assert.Contains($"Estimated time: {60f / speed:F1} game minutes", game.Log);
             Assert.Equal(new Vector3Int(2, 2, 0), Game.CellOf(player));
             Assert.Single(Object.FindObjectsOfType<Renderer>(), r => r.gameObject.name == "Sphere");
             Assert.True(player.fogOfWar.HasTile(new Vector3Int(5, 2, 0)));

@@ -387,7 +387,7 @@ public class HexPathfindingController : MonoBehaviour, ITimeDependent
             if (playerArmy != null)
             {
                 float averageSpeed = playerArmy.GetAverageMovementSpeed();
-                baseMinutes *= averageSpeed;
+                baseMinutes /= averageSpeed;
             }
         }
         
