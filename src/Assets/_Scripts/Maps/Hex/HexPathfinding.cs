@@ -85,7 +85,7 @@ public class HexPathfindingController : MonoBehaviour, ITimeDependent
     void Update()
     {
         // Handle mouseclick for movement target
-        if (Input.GetMouseButtonDown(1)) // Right-click
+        if (respondToMouseInput && Input.GetMouseButtonDown(1)) // Right-click
         {
             HandleMovementSelection();
         }
