@@ -77,10 +77,11 @@ namespace BudgetWarfare.Tests
 
         public static EnemyArmyController[] Enemies => Object.FindObjectsOfType<EnemyArmyController>();
 
-        // Puts the first enemy army on the player's cell through the game's own calls; the battle
-        // opens at the next time step.
+        // Halts the first enemy army and puts it on the player's cell through the game's own calls;
+        // the battle opens at the next time step.
         public Army MeetEnemy()
         {
+            Enemies[0].GetComponent<EnemyPathfindingController>().CancelAllMovement();
             Army enemy = Enemies[0].enemyArmy;
             enemy.currentLocation = Player.currentLocation;
             BattleManager.Instance.RegisterArmyLocation(enemy, Player.currentLocation);

@@ -326,6 +326,7 @@ namespace BudgetWarfare.Tests
             game.Do("key Tab");
             // An enemy army meets the player and marches on before the next step: the player fights
             // the one that came after it.
+            Game.Enemies[0].GetComponent<EnemyPathfindingController>().CancelAllMovement();
             Army enemy = Game.Enemies[0].enemyArmy, passing = Game.Enemies[1].enemyArmy;
             HexCell here = enemy.currentLocation = Game.Player.currentLocation;
             BattleManager.Instance.RegisterArmyLocation(passing, here);
