@@ -3,6 +3,7 @@ using ArmySystem;
 using BudgetWarfare.Example;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.Tilemaps;
 using UnityEngine.UI;
 using Xunit;
 
@@ -101,6 +102,23 @@ namespace BudgetWarfare.Tests
             Assert.Equal(new HexCoordinates(1, 3), cell.coordinates);
             Assert.Null(Game.Cell(0, 0).GetNeighbor(3));
             Assert.Contains(Object.FindObjectsOfType<TextMesh>(), label => label.text == "(1,3)");
+
+            // A grass base layer under a hill: the hill's cell stands there, linked to its neighbour.
+            GameObject layers = new GameObject("Layers");
+            layers.SetActive(false);
+            HexGrid layered = layers.AddComponent<HexGrid>();
+            layered.waterTilemap = new GameObject("Water").AddComponent<Tilemap>();
+            layered.hillTilemap = new GameObject("Hill").AddComponent<Tilemap>();
+            layered.mountainTilemap = new GameObject("Mountain").AddComponent<Tilemap>();
+            layered.impassableMountainTilemap = new GameObject("ImpassableMountain").AddComponent<Tilemap>();
+            layered.baseTilemap = new GameObject("Base").AddComponent<Tilemap>();
+            layered.hillTilemap.SetTile(new Vector3Int(0, 0, 0), new TileBase());
+            layered.baseTilemap.SetTile(new Vector3Int(0, 0, 0), new TileBase());
+            layered.baseTilemap.SetTile(new Vector3Int(1, 0, 0), new TileBase());
+            layers.SetActive(true);
+            HexCell hill = layered.GetCellAtWorldPosition(layered.baseTilemap.CellToWorld(new Vector3Int(0, 0, 0)));
+            Assert.Equal((HexCellType.Hill, 2), (hill.cellType, layered.allCells.Count));
+            Assert.Same(hill, layered.GetCellAtWorldPosition(layered.baseTilemap.CellToWorld(new Vector3Int(1, 0, 0))).GetNeighbor(3));
         }
 
         [Fact]

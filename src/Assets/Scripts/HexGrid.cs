@@ -102,8 +102,8 @@ public class HexGrid : MonoBehaviour
             {
                 Vector3Int pos = new Vector3Int(x, y, 0);
                 
-                // Check if there's a tile at this position
-                if (tilemap.HasTile(pos))
+                // Check if there's a tile at this position (a base tile under another layer's tile adds no cell)
+                if (tilemap.HasTile(pos) && !(type == TilemapType.Base && cellsByPosition.ContainsKey(pos)))
                 {
                     // Get the tile
                     TileBase tile = tilemap.GetTile(pos);
