@@ -185,6 +185,7 @@ namespace BudgetWarfare.Example
             enemyManager.gridTransform = gridObject.transform;
             enemyManager.hexGrid = hexGrid;
             enemyManager.spawnLocationTile = ruins;
+            enemyManager.maxEnemyArmies = 3;
 
             EventTileManager events = managers.AddComponent<EventTileManager>();
             Set(events, "foodEventTile", food);

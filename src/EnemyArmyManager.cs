@@ -80,7 +80,7 @@ public class EnemyArmyManager : MonoBehaviour
         }
         
         // Spawn enemy armies
-        int armiesToSpawn = Mathf.Min(3, spawnCells.Count);
+        int armiesToSpawn = Mathf.Min(Random.Range(minEnemyArmies, maxEnemyArmies + 1), spawnCells.Count);
         
         for (int i = 0; i < armiesToSpawn; i++)
         {

@@ -304,6 +304,10 @@ namespace BudgetWarfare.Tests
                 }
             }
             Assert.True(moved);
+
+            manager.minEnemyArmies = manager.maxEnemyArmies = 1;
+            manager.SpawnEnemyArmies();
+            Assert.Equal(4, manager.GetActiveEnemyArmyCount());
         }
 
         [Fact]
