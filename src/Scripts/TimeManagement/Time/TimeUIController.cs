@@ -234,9 +234,8 @@ public class TimeUIController : MonoBehaviour
     {
         if (speedDisplayText == null) yield break;
         
-        var originalColor = speedDisplayText.color;
         speedDisplayText.color = Color.cyan;
         yield return new WaitForSeconds(0.2f);
-        speedDisplayText.color = originalColor;
+        UpdateSpeedDisplay();
     }
 }

@@ -482,7 +482,7 @@ public class PlayerArmyUI : MonoBehaviour
 
     void ShowAllTroopsPanel()
     {
-        if (allTroopsPanel == null || troopsListParent == null || individualTroopButtonPrefab == null)
+        if (playerArmy == null || allTroopsPanel == null || troopsListParent == null || individualTroopButtonPrefab == null)
             return;
 
         // Clear detail text
@@ -614,7 +614,10 @@ public class PlayerArmyUI : MonoBehaviour
         details += $"Current Movement Speed: {troop.GetMovementSpeed():F2}\n";
         details += $"Base Food Requirement: {troop.GetBaseFoodRequirement():F1}\n";
 
-        troopDetailText.text = details;
+        if (troopDetailText)
+        {
+            troopDetailText.text = details;
+        }
     }
 
 
