@@ -266,8 +266,8 @@ public class PlayerArmyUI : MonoBehaviour
         if (fatigueGrowthText)
         {
             float fatigueRate = playerArmy.fatigueChange;
-            float avgHorseReduction = 0f;
-            int horsesCount = 0;
+            float totalFatigueRate = 0f;
+            int troopCount = 0;
 
             if (playerArmy.movementState == MovementState.Marching)
             {
@@ -281,12 +281,12 @@ public class PlayerArmyUI : MonoBehaviour
                         troopFatigueRate *= (1f - troop.horseFatigueReduction);
                     }
 
-                    avgHorseReduction += troopFatigueRate;
-                    horsesCount++;
+                    totalFatigueRate += troopFatigueRate;
+                    troopCount++;
                 }
 
-                float effectiveFatigueRate = horsesCount > 0 ?
-                    avgHorseReduction / horsesCount : playerArmy.fatigueChange;
+                float effectiveFatigueRate = troopCount > 0 ?
+                    totalFatigueRate / troopCount : playerArmy.fatigueChange;
 
                 fatigueGrowthText.text = $"Fatigue Growth: +{effectiveFatigueRate:F1}/hour";
                 fatigueGrowthText.color = Color.red;
@@ -626,11 +626,11 @@ public class PlayerArmyUI : MonoBehaviour
         if (playerArmy == null)
             return;
 
-        bool changeInProgress = !playerArmy.isSupplyChangeInProgress;
+        bool canChangeSupply = !playerArmy.isSupplyChangeInProgress;
 
         if (extraRationsButton)
         {
-            extraRationsButton.interactable = changeInProgress &&
+            extraRationsButton.interactable = canChangeSupply &&
                 playerArmy.currentSupplyLevel != SupplyLevel.extraRations;
 
             Image btnImage = extraRationsButton.GetComponent<Image>();
@@ -639,7 +639,7 @@ public class PlayerArmyUI : MonoBehaviour
 
         if (normalRationsButton)
         {
-            normalRationsButton.interactable = changeInProgress &&
+            normalRationsButton.interactable = canChangeSupply &&
                 playerArmy.currentSupplyLevel != SupplyLevel.normalRations;
 
             Image btnImage = normalRationsButton.GetComponent<Image>();
@@ -648,7 +648,7 @@ public class PlayerArmyUI : MonoBehaviour
 
         if (reducedRationsButton)
         {
-            reducedRationsButton.interactable = changeInProgress &&
+            reducedRationsButton.interactable = canChangeSupply &&
                 playerArmy.currentSupplyLevel != SupplyLevel.reducedRations;
 
             Image btnImage = reducedRationsButton.GetComponent<Image>();
@@ -657,7 +657,7 @@ public class PlayerArmyUI : MonoBehaviour
 
         if (halfRationsButton)
         {
-            halfRationsButton.interactable = changeInProgress &&
+            halfRationsButton.interactable = canChangeSupply &&
                 playerArmy.currentSupplyLevel != SupplyLevel.halfRations;
 
             Image btnImage = halfRationsButton.GetComponent<Image>();
