@@ -92,8 +92,7 @@ namespace ArmySystem
             {
                 AssignRandomTrait();
             }
-            float requirement = GetBaseFoodRequirement();
-            lastFoodReceived = requirement;
+            lastFoodReceived = GetBaseFoodRequirement();
             
             RecalculateStats();
         }

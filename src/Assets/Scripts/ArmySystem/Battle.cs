@@ -328,7 +328,6 @@ public class Battle
         var attackerTroop = attacker.originalTroop;
         var defenderTroop = defender.originalTroop;
         
-        float healthBefore = defenderTroop.health;
         bool wasAlive = defenderTroop.status == TroopStatus.Active;
         
         // Apply modifiers
@@ -649,8 +648,6 @@ public class Battle
         
         foreach (var battleUnit in battleArmy.battleUnits)
         {
-            var originalUnit = battleUnit.originalUnit;
-            
             foreach (var battleTroop in battleUnit.battleTroops)
             {
                 var originalTroop = battleTroop.originalTroop;

@@ -379,8 +379,7 @@ public class BattleUI : MonoBehaviour
         var buttonText = buttonObj.GetComponentInChildren<TextMeshProUGUI>();
         if (buttonText != null)
         {
-            string displayName = GetTacticDisplayName(tactic);
-            buttonText.text = displayName;
+            buttonText.text = GetTacticDisplayName(tactic);
             
             // Set default colors for all buttons since tactics are always available
             buttonText.color = Color.black; // Dark text on light background

@@ -185,8 +185,7 @@ public class EnemyArmyUI : MonoBehaviour
         info += $"Troops: {armyData.GetTotalTroopCount()}\n";
         info += $"Horses: {armyData.excessHorses}\n";
         
-        string condition = GetArmyConditionDescription(armyData);
-        info += condition;
+        info += GetArmyConditionDescription(armyData);
         
         quickInfoText.text = info;
     }
@@ -228,8 +227,7 @@ public class EnemyArmyUI : MonoBehaviour
         
         // Army condition
         info += $"<b>Army Condition:</b>\n";
-        string detailedCondition = GetDetailedArmyConditionDescription(armyData);
-        info += detailedCondition + "\n\n";
+        info += GetDetailedArmyConditionDescription(armyData) + "\n\n";
         
         // Unit breakdown
         info += $"<b>Unit Composition:</b>\n";

@@ -520,8 +520,7 @@ public class PlayerArmyUI : MonoBehaviour
             var button = troopButton.GetComponent<Button>();
             if (button != null)
             {
-                var capturedTroop = troop; // Capture for closure
-                button.onClick.AddListener(() => ShowIndividualTroopDetails(capturedTroop));
+                button.onClick.AddListener(() => ShowIndividualTroopDetails(troop));
             }
         }
 
